@@ -1,0 +1,86 @@
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Data.SqlServerCe;
+using VALNEVIK.Huxley.VersionIndependent.Utilities.Logging;
+using VALNEVIK.Huxley.Utilities.SQL;
+
+namespace Huxley.Sync.Client.FileMetadata
+{
+    public class FileMetadataService : IFileMetadataService
+    {
+        private static readonly ILogger _log = LogManager.GetCurrentClassLogger();
+
+        public int GetFileDbSchemaVersion(string companyFilePath)
+        {
+            if (!File.Exists(companyFilePath))
+            {
+                throw new FileNotFoundException();
+            }
+
+            using (var connection = SqlCeFileWrapper.GetSqlCeConnection(companyFilePath))
+            {
+                connection.Open();
+                return GetCompanyFileDbSchemaVersion(connection);
+            }
+        }
+
+        public IDictionary<string, string> GetFileMetaData(string companyFilePath)
+        {
+            if (!File.Exists(companyFilePath))
+            {
+                throw new FileNotFoundException();
+            }
+
+            using (var connection = OpenSqlCeConnection(companyFilePath))
+            {
+                int companyFileDbSchemaVersion = GetCompanyFileDbSchemaVersion(connection);
+                IDictionary<string, string> fileMetadata;
+                try
+                {
+                FileMetadataProviderFactory fileMetadataProviderFactory = new FileMetadataProviderFactory();
+                IFileMetadataProvider fileMetadataProvider= fileMetadataProviderFactory.CreateInstance(companyFileDbSchemaVersion);
+
+                fileMetadata = fileMetadataProvider.GetFileMetaData(connection);
+                }
+                finally
+                {
+                    connection.Close();
+                }
+
+                fileMetadata.Add("SchemaVersion", companyFileDbSchemaVersion.ToString(CultureInfo.InvariantCulture));
+
+                return fileMetadata;
+            }
+        }
+
+        private static SqlCeConnection OpenSqlCeConnection(string companyFilePath)
+        {
+            bool readonlyFile = File.GetAttributes(companyFilePath).HasFlag(FileAttributes.ReadOnly);
+            SqlCeConnection connection = readonlyFile
+                ? SqlCeFileWrapper.GetSqlCeReadOnlyConnection(companyFilePath)
+                : SqlCeFileWrapper.GetSqlCeConnection(companyFilePath);
+
+            connection.Open();
+            return connection;
+        }
+
+        private static int GetCompanyFileDbSchemaVersion(SqlCeConnection connection)
+        {
+            using (var getProductVersionInfo = connection.CreateCommand())
+            {
+                getProductVersionInfo.CommandText =
+                    "Select SchemaMajorVersion from DbVersionInfo order by RecordID desc";
+                object executeScalar = getProductVersionInfo.ExecuteScalar();
+
+                if (null == executeScalar)
+                {
+                    _log.Error("Failed to get db schema version from company file.");
+                    return 0;
+                }
+
+                return (int) executeScalar;
+            }
+        }
+     }
+}

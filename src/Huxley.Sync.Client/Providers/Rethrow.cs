@@ -1,0 +1,9 @@
+namespace Huxley.Sync.Client.Providers
+{
+    public enum Rethrow
+    {
+        Yes,
+
+        No,
+    }
+}

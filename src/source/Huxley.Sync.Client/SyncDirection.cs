@@ -1,0 +1,11 @@
+namespace Huxley.Sync.Client
+{
+    public enum SyncDirection
+    {
+        None,
+
+        Up,
+
+        Down,
+    }
+}
