@@ -18,7 +18,6 @@ namespace Huxley.Sync.Client.Providers
     using Microsoft.Synchronization.Data.SqlServerCe;
 
     using VALNEVIK.Huxley.API;
-    using VALNEVIK.Huxley.API.Services.Sync;
     using VALNEVIK.Huxley.Utilities;
     using VALNEVIK.Huxley.Utilities.FileSystem;
     using VALNEVIK.Huxley.Utilities.SQL;

@@ -1,0 +1,21 @@
+// Stands in for the cloud's record of an online company file: where the server keeps it and the data file it came from.
+namespace Huxley.Cloud.Stubs
+{
+    using System;
+
+    public class OnlineFile
+    {
+        public OnlineFile(Guid id, Guid dataFileGuid, string path)
+        {
+            Id = id;
+            DataFileGuid = dataFileGuid;
+            Path = path;
+        }
+
+        public Guid Id { get; private set; }
+
+        public Guid DataFileGuid { get; private set; }
+
+        public string Path { get; private set; }
+    }
+}

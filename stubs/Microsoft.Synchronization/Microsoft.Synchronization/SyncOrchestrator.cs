@@ -1,0 +1,140 @@
+// Stand-in for Microsoft Sync Framework 2.1: runs upload/download passes between two providers.
+using System;
+
+namespace Microsoft.Synchronization
+{
+    public class SyncOrchestrator
+    {
+        private readonly object _lock = new object();
+        private SyncOrchestratorState _state = SyncOrchestratorState.Ready;
+
+        public SyncProvider LocalProvider { get; set; }
+
+        public SyncProvider RemoteProvider { get; set; }
+
+        public SyncDirectionOrder Direction { get; set; }
+
+        public SyncOrchestratorState State
+        {
+            get { lock (_lock) { return _state; } }
+        }
+
+        public event EventHandler<SyncStagedProgressEventArgs> SessionProgress;
+
+        public SyncOperationStatistics Synchronize()
+        {
+            var local = LocalProvider as KnowledgeSyncProvider;
+            var remote = RemoteProvider as KnowledgeSyncProvider;
+            if (local == null || remote == null)
+            {
+                throw new InvalidOperationException("LocalProvider and RemoteProvider must be KnowledgeSyncProviders.");
+            }
+
+            // true = upload (local to remote), false = download.
+            bool[] passes = Direction == SyncDirectionOrder.Upload ? new[] { true }
+                : Direction == SyncDirectionOrder.Download ? new[] { false }
+                : Direction == SyncDirectionOrder.UploadAndDownload ? new[] { true, false }
+                : new[] { false, true };
+            lock (_lock)
+            {
+                if (_state != SyncOrchestratorState.Ready)
+                {
+                    throw new InvalidOperationException("A synchronization is already running.");
+                }
+
+                _state = passes.Length == 2
+                    ? (passes[0] ? SyncOrchestratorState.UploadingAndDownloading : SyncOrchestratorState.DownloadingAndUploading)
+                    : (passes[0] ? SyncOrchestratorState.Uploading : SyncOrchestratorState.Downloading);
+            }
+
+            var stats = new SyncOperationStatistics { SyncStartTime = DateTime.Now };
+            try
+            {
+                foreach (bool upload in passes)
+                {
+                    var session = upload
+                        ? RunPass(local, SyncProviderPosition.Local, remote, SyncProviderPosition.Remote)
+                        : RunPass(remote, SyncProviderPosition.Remote, local, SyncProviderPosition.Local);
+                    if (upload)
+                    {
+                        stats.UploadChangesApplied += (int)session.ChangesApplied;
+                        stats.UploadChangesFailed += (int)session.ChangesFailed;
+                    }
+                    else
+                    {
+                        stats.DownloadChangesApplied += (int)session.ChangesApplied;
+                        stats.DownloadChangesFailed += (int)session.ChangesFailed;
+                    }
+                }
+
+                stats.SyncEndTime = DateTime.Now;
+                return stats;
+            }
+            finally
+            {
+                lock (_lock)
+                {
+                    _state = SyncOrchestratorState.Ready;
+                }
+            }
+        }
+
+        public void Cancel()
+        {
+            lock (_lock)
+            {
+                if (_state == SyncOrchestratorState.Ready || _state == SyncOrchestratorState.Canceled)
+                {
+                    throw new InvalidOperationException("No synchronization is running.");
+                }
+
+                _state = SyncOrchestratorState.Canceling;
+            }
+        }
+
+        private SyncSessionStatistics RunPass(KnowledgeSyncProvider source, SyncProviderPosition sourcePosition, KnowledgeSyncProvider destination, SyncProviderPosition destinationPosition)
+        {
+            var context = new SyncSessionContext();
+            var stats = new SyncSessionStatistics();
+            CheckCanceled();
+            source.BeginSession(sourcePosition, context);
+            CheckCanceled();
+            destination.BeginSession(destinationPosition, context);
+            CheckCanceled();
+            destination.GetSyncBatchParameters(out uint batchSize, out SyncKnowledge knowledge);
+            uint done = 0;
+            ChangeBatch batch;
+            do
+            {
+                CheckCanceled();
+                batch = source.GetChangeBatch(batchSize, knowledge, out object retriever);
+                CheckCanceled();
+                destination.ProcessChangeBatch(ConflictResolutionPolicy.ApplicationDefined, batch, retriever, new SyncCallbacks(), stats);
+                done++;
+                SessionProgress?.Invoke(this, new SyncStagedProgressEventArgs(SessionProgressStage.ChangeApplication, done, batch.IsLastBatch ? done : done + 1));
+            }
+            while (!batch.IsLastBatch);
+
+            CheckCanceled();
+            source.EndSession(context);
+            CheckCanceled();
+            destination.EndSession(context);
+            return stats;
+        }
+
+        private void CheckCanceled()
+        {
+            lock (_lock)
+            {
+                if (_state != SyncOrchestratorState.Canceling)
+                {
+                    return;
+                }
+
+                _state = SyncOrchestratorState.Canceled;
+            }
+
+            throw new SyncAbortedException();
+        }
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for Microsoft Sync Framework 2.1: what a SyncOrchestrator is doing.
+namespace Microsoft.Synchronization
+{
+    public enum SyncOrchestratorState
+    {
+        Ready,
+        Uploading,
+        Downloading,
+        UploadingAndDownloading,
+        DownloadingAndUploading,
+        Canceling,
+        Canceled
+    }
+}

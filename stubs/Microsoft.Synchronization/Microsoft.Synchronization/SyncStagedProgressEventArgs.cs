@@ -1,0 +1,21 @@
+// Stand-in for Microsoft Sync Framework 2.1: progress of a pass, counted in batches.
+using System;
+
+namespace Microsoft.Synchronization
+{
+    public class SyncStagedProgressEventArgs : EventArgs
+    {
+        public SyncStagedProgressEventArgs(SessionProgressStage stage, uint completedWork, uint totalWork)
+        {
+            Stage = stage;
+            CompletedWork = completedWork;
+            TotalWork = totalWork;
+        }
+
+        public SessionProgressStage Stage { get; }
+
+        public uint CompletedWork { get; }
+
+        public uint TotalWork { get; }
+    }
+}

@@ -1,0 +1,131 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using System.Threading;
+using Huxley.Sync.Client.Providers;
+using Huxley.Sync.Provision;
+using VALNEVIK.Huxley.Collaboration.Interfaces;
+using Xunit;
+
+namespace Huxley.Sync.Client.Tests
+{
+    [Collection("Cloud")]
+    public class SyncTests
+    {
+        private readonly CloudFixture _cloud;
+
+        public SyncTests(CloudFixture cloud)
+        {
+            _cloud = cloud;
+        }
+
+        [Fact]
+        public void SyncUpReachesOnlineFile()
+        {
+            var details = _cloud.NewProvisionedFile();
+            TestFiles.Execute(details.LocalFilePath, "INSERT INTO Customer (Name) VALUES ('Up Customer')");
+            var service = _cloud.NewFileSyncService();
+            var work = 0;
+            service.SyncProgress += (sender, args) => Interlocked.Increment(ref work);
+
+            var reports = CloudFixture.Sync(service, details, SyncDirection.Up).Select(r => r.JobStatus).ToList();
+
+            Assert.Equal(1, TestFiles.Scalar(_cloud.Server.GetOnlineFilePath(details.CompanyFileId), "SELECT COUNT(*) FROM Customer WHERE Name = 'Up Customer'"));
+            Assert.Equal(new[] { SyncStatus.IdentifyingChanges, SyncStatus.UploadingChangesToCloud, SyncStatus.ApplyingChanges }, reports.Distinct().Take(3));
+            Assert.Equal(SyncStatus.Finished, reports.Last());
+            Assert.True(work > 0);
+            Assert.False(service.InProcess);
+        }
+
+        [Fact]
+        public void SyncDownBringsOtherCopysRowsAndRestoresSeedsAndConstraints()
+        {
+            var details = _cloud.NewProvisionedFile();
+            var otherCopy = new SyncDetails(details.CompanyFileId, details.DataFileGuid, details.LocalFilePath + ".other.galtarex");
+            File.Copy(details.LocalFilePath, otherCopy.LocalFilePath);
+            TestFiles.Execute(otherCopy.LocalFilePath, "INSERT INTO Customer (Name) VALUES ('Other Customer')");
+            TestFiles.Execute(otherCopy.LocalFilePath, "INSERT INTO Invoice (CustomerID, InvoiceNumber, Amount) VALUES (3, 'INV-3', 30)");
+            Assert.Equal(SyncStatus.Finished, CloudFixture.Sync(_cloud.NewFileSyncService(), otherCopy, SyncDirection.Up).Last().JobStatus);
+
+            Assert.Equal(SyncStatus.Finished, CloudFixture.Sync(_cloud.NewFileSyncService(), details, SyncDirection.Down).Last().JobStatus);
+
+            Assert.Equal("Other Customer", TestFiles.Scalar(details.LocalFilePath, "SELECT Name FROM Customer WHERE CustomerID = 3"));
+            Assert.Equal("INV-3", TestFiles.Scalar(details.LocalFilePath, "SELECT InvoiceNumber FROM Invoice WHERE InvoiceID = 3"));
+            TestFiles.Execute(details.LocalFilePath, "INSERT INTO Customer (Name) VALUES ('Next Customer')");
+            Assert.Equal(4, TestFiles.Scalar(details.LocalFilePath, "SELECT CustomerID FROM Customer WHERE Name = 'Next Customer'"));
+            Assert.Equal(2, TestFiles.Scalar(details.LocalFilePath, "SELECT COUNT(*) FROM INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS"));
+        }
+
+        [Fact]
+        public void TryCancelEndsSyncAsCancelled()
+        {
+            var reports = CloudFixture.Sync(_cloud.NewFileSyncService(), _cloud.NewProvisionedFile(), SyncDirection.Up, service => service.TryCancel());
+
+            Assert.Equal(SyncStatus.Cancelled, reports.Last().JobStatus);
+        }
+
+        [Fact]
+        public void CancelSyncReturnsWhenSyncStopped()
+        {
+            var service = _cloud.NewFileSyncService();
+            var started = new ManualResetEventSlim();
+            service.CloudSyncProviderProgress += (sender, args) => started.Set();
+            var task = service.BeginSync(_cloud.NewProvisionedFile(), SyncDirection.Up, new System.Threading.Tasks.ConcurrentExclusiveSchedulerPair().ExclusiveScheduler);
+            Assert.True(started.Wait(TimeSpan.FromMinutes(1)));
+
+            service.CancelSync();
+
+            Assert.True(task.IsCompleted);
+            Assert.False(service.InProcess);
+        }
+
+        [Fact]
+        public void UnknownOnlineFileIsReportedAsFault()
+        {
+            Guid dataFileGuid;
+            var path = TestFiles.NewCompanyFile(out dataFileGuid);
+            new GaltarexSyncProvisionService(path).Provision();
+
+            var report = CloudFixture.Sync(_cloud.NewFileSyncService(), new SyncDetails(Guid.NewGuid(), dataFileGuid, path), SyncDirection.Up).Last();
+
+            Assert.Equal(SyncStatus.Failed, report.JobStatus);
+            Assert.IsType<SyncOnlineCompanyFileNotFoundFault>(Assert.IsType<FaultException<ValnevikSyncFault>>(report.Exception).Detail);
+        }
+
+        [Fact]
+        public void OtherDataFileGuidFailsJob()
+        {
+            var details = _cloud.NewProvisionedFile();
+
+            var report = CloudFixture.Sync(_cloud.NewFileSyncService(), new SyncDetails(details.CompanyFileId, Guid.NewGuid(), details.LocalFilePath), SyncDirection.Up).Last();
+
+            Assert.Equal(SyncErrorCode.DataFileGuidMismatch, Assert.IsType<ValnevikSyncException>(report.Exception).ErrorCode);
+        }
+
+        [Fact]
+        public void LocalFileThatCannotBeOpenedIsReported()
+        {
+            var report = CloudFixture.Sync(_cloud.NewFileSyncService(), new SyncDetails(Guid.NewGuid(), Guid.NewGuid(), Path.Combine(Path.GetTempPath(), "missing.galtarex")), SyncDirection.Down).Last();
+
+            Assert.True(report.LocalFileMissing);
+        }
+
+        [Fact]
+        public void LargeChangesGoAsSeveralBatchFilesBothWays()
+        {
+            var details = _cloud.NewProvisionedFile();
+            for (var i = 0; i < 40; i++)
+            {
+                TestFiles.Execute(details.LocalFilePath, "INSERT INTO Customer (Name) VALUES ('" + new string('x', 90) + i + "')");
+            }
+            var batchDirectory = Path.Combine(Path.GetTempPath(), "sync");
+            var batchFiles = Directory.Exists(batchDirectory) ? Directory.GetFiles(batchDirectory).Length : 0;
+
+            Assert.Equal(SyncStatus.Finished, CloudFixture.Sync(_cloud.NewFileSyncService(), details, SyncDirection.Up).Last().JobStatus);
+
+            Assert.Equal(42, TestFiles.Scalar(_cloud.Server.GetOnlineFilePath(details.CompanyFileId), "SELECT COUNT(*) FROM Customer"));
+            Assert.True(Directory.GetFiles(batchDirectory).Length - batchFiles >= 4);
+        }
+    }
+}
