@@ -35,44 +35,37 @@ namespace Huxley.Cloud.Stubs
             }
 
             var rowKey = Guid.NewGuid();
-            var container = _server.CreateContainer(ContainerName(rowKey));
+            var container = _server.CreateContainer("upload-" + rowKey.ToString("N"));
             _uploads[rowKey] = settings;
-            Log.Information("Upload {0}: {1} ({2}, product {3}, schema {4}) to {5}", rowKey, settings.CompanyName, settings.SerialNumber, settings.ProductCode, schemaVersion, container.Uri);
+            Log.Information("Upload {0}: {1} ({2}, product {3}, schema {4})", rowKey, settings.CompanyName, settings.SerialNumber, settings.ProductCode, schemaVersion);
             return new UploadCompanyFileResult { RowKey = rowKey, ContainerUri = container.Uri.ToString(), SharedAccessKey = CloudServer.SharedAccessSignature(container) };
         }
 
+        // Takes the container's single blob, decompressed, as the online company file, and deletes the container.
         public void UpdateUploadStatus(Guid rowKey)
         {
-            NewCloudCompanyFileSettings settings;
-            var container = _server.FindContainer(ContainerName(rowKey));
-            if (!_uploads.TryGetValue(rowKey, out settings) || container == null)
+            var container = _server.FindContainer("upload-" + rowKey.ToString("N"));
+            if (!_uploads.TryGetValue(rowKey, out var settings) || container == null)
             {
-                throw new FaultException(string.Format("No upload of row key {0}", rowKey));
+                throw new FaultException($"No upload of row key {rowKey}");
             }
 
             var blobs = container.ListBlobs(null, true).OfType<CloudBlockBlob>().ToList();
             if (blobs.Count != 1)
             {
-                throw new FaultException(string.Format("Upload {0} has {1} blobs, not one", rowKey, blobs.Count));
+                throw new FaultException($"Upload {rowKey} has {blobs.Count} blobs, not one");
             }
 
-            var path = _server.NewOnlineFilePath(rowKey);
-            using (var blob = blobs[0].OpenRead())
-            using (var gzip = new GZipStream(blob, CompressionMode.Decompress))
-            using (var file = File.Create(path))
+            using (var gzip = new GZipStream(blobs[0].OpenRead(), CompressionMode.Decompress))
+            using (var file = File.Create(_server.NewOnlineFilePath(rowKey)))
             {
                 gzip.CopyTo(file);
             }
 
             _server.AddOnlineFile(rowKey, settings.DataFileGuid);
             _server.DeleteContainer(container);
-            _uploads.TryRemove(rowKey, out settings);
-            Log.Information("Upload {0} is online company file {1}", rowKey, path);
-        }
-
-        private static string ContainerName(Guid rowKey)
-        {
-            return "upload-" + rowKey.ToString("N");
+            _uploads.TryRemove(rowKey, out _);
+            Log.Information("Upload {0} is online company file {1}", rowKey, _server.GetOnlineFilePath(rowKey));
         }
     }
 }

@@ -12,10 +12,10 @@ namespace Huxley.Cloud.Stubs
             Path = path;
         }
 
-        public Guid Id { get; private set; }
+        public Guid Id { get; }
 
-        public Guid DataFileGuid { get; private set; }
+        public Guid DataFileGuid { get; }
 
-        public string Path { get; private set; }
+        public string Path { get; }
     }
 }

@@ -2,7 +2,6 @@
 namespace Huxley.Cloud.Stubs
 {
     using System;
-    using System.Collections.Generic;
 
     using Microsoft.WindowsAzure.Storage.Blob;
 
@@ -13,35 +12,24 @@ namespace Huxley.Cloud.Stubs
     {
         private volatile JobStatus _status = JobStatus.Created;
 
-        public SyncJob(Guid id, Guid companyFileId)
-        {
-            Id = id;
-            CompanyFileId = companyFileId;
-        }
+        public Guid Id { get; set; }
 
-        public Guid Id { get; private set; }
+        public Guid CompanyFileId { get; set; }
 
-        public Guid CompanyFileId { get; private set; }
-
-        public JobStatus Status
-        {
-            get { return _status; }
-            set { _status = value; }
-        }
+        public JobStatus Status { get => _status; set => _status = value; }
 
         public JobFailure Failure { get; set; }
 
-        /// <summary>The container the client uploads its batch files to (none for a provision job).</summary>
+        // The container the client uploads batch files to, and the folder of the job's batch files (none for a provision job).
         public CloudBlobContainer Container { get; set; }
 
-        /// <summary>Where the job keeps batch files, downloaded or prepared.</summary>
         public string Folder { get; set; }
 
         public SyncStatisticsResult Statistics { get; set; }
 
         public ChangeBatchDataResult Prepared { get; set; }
 
-        /// <summary>The prepared batch files, by name.</summary>
-        public IDictionary<string, string> BatchFiles { get; set; }
+        // The paths of the prepared batch files.
+        public string[] BatchFiles { get; set; }
     }
 }

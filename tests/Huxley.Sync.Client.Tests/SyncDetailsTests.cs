@@ -7,10 +7,16 @@ using Xunit;
 
 namespace Huxley.Sync.Client.Tests
 {
+    [Collection("Cloud")]
     public class SyncDetailsTests
     {
         private readonly LinkService _links = new LinkService();
-        private readonly FileSyncService _service = new FileSyncService(new Huxley.Cloud.Stubs.CloudSyncService(null), new Huxley.Cloud.Stubs.CloudFileClientService(null));
+        private readonly FileSyncService _service;
+
+        public SyncDetailsTests(CloudFixture cloud)
+        {
+            _service = cloud.NewFileSyncService();
+        }
 
         [Fact]
         public void LocalFileDetails()

@@ -32,7 +32,7 @@ namespace Huxley.Sync.Client.Tests
             var reports = CloudFixture.Sync(service, details, SyncDirection.Up).Select(r => r.JobStatus).ToList();
 
             Assert.Equal(1, TestFiles.Scalar(_cloud.Server.GetOnlineFilePath(details.CompanyFileId), "SELECT COUNT(*) FROM Customer WHERE Name = 'Up Customer'"));
-            Assert.Equal(new[] { SyncStatus.IdentifyingChanges, SyncStatus.UploadingChangesToCloud, SyncStatus.ApplyingChanges }, reports.Distinct().Take(3));
+            Assert.Equal(new[] { SyncStatus.IdentifyingChanges, SyncStatus.UploadingChangesToCloud, SyncStatus.ApplyingChanges }, reports.Distinct().Take(3).ToArray());
             Assert.Equal(SyncStatus.Finished, reports.Last());
             Assert.True(work > 0);
             Assert.False(service.InProcess);
@@ -115,17 +115,21 @@ namespace Huxley.Sync.Client.Tests
         public void LargeChangesGoAsSeveralBatchFilesBothWays()
         {
             var details = _cloud.NewProvisionedFile();
-            for (var i = 0; i < 40; i++)
+            var otherCopy = new SyncDetails(details.CompanyFileId, details.DataFileGuid, details.LocalFilePath + ".other.galtarex");
+            File.Copy(details.LocalFilePath, otherCopy.LocalFilePath);
+            for (var i = 0; i < 100; i++)
             {
-                TestFiles.Execute(details.LocalFilePath, "INSERT INTO Customer (Name) VALUES ('" + new string('x', 90) + i + "')");
+                TestFiles.Execute(details.LocalFilePath, "INSERT INTO Customer (Name) VALUES ('" + new string('x', 300) + "')");
             }
             var batchDirectory = Path.Combine(Path.GetTempPath(), "sync");
             var batchFiles = Directory.Exists(batchDirectory) ? Directory.GetFiles(batchDirectory).Length : 0;
 
             Assert.Equal(SyncStatus.Finished, CloudFixture.Sync(_cloud.NewFileSyncService(), details, SyncDirection.Up).Last().JobStatus);
-
-            Assert.Equal(42, TestFiles.Scalar(_cloud.Server.GetOnlineFilePath(details.CompanyFileId), "SELECT COUNT(*) FROM Customer"));
             Assert.True(Directory.GetFiles(batchDirectory).Length - batchFiles >= 4);
+            Assert.Equal(SyncStatus.Finished, CloudFixture.Sync(_cloud.NewFileSyncService(), otherCopy, SyncDirection.Down).Last().JobStatus);
+
+            Assert.Equal(102, TestFiles.Scalar(_cloud.Server.GetOnlineFilePath(details.CompanyFileId), "SELECT COUNT(*) FROM Customer"));
+            Assert.Equal(102, TestFiles.Scalar(otherCopy.LocalFilePath, "SELECT COUNT(*) FROM Customer"));
         }
     }
 }

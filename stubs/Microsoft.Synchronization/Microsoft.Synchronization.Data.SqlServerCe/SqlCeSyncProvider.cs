@@ -51,13 +51,14 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
 
         public override ChangeBatch GetChangeBatch(uint batchSize, SyncKnowledge destinationKnowledge, out object changeDataRetriever)
         {
+            // Like the real provider, batching follows this provider's own MemoryDataCacheSize (KB).
             var batch = new ChangeBatch();
             if (_pendingBatchFiles.Count == 0)
             {
                 var selected = new DbSyncContext { DataSet = SelectChanges() };
                 ChangesSelected?.Invoke(this, new DbChangesSelectedEventArgs(selected));
                 byte[] data = Serialize(selected.DataSet);
-                if (batchSize == 0 || data.Length <= batchSize * 1024L)
+                if (MemoryDataCacheSize == 0 || data.Length <= MemoryDataCacheSize * 1024L)
                 {
                     selected.IsLastBatch = true;
                     batch.SetLastBatch();
@@ -65,7 +66,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                     return batch;
                 }
 
-                WriteBatchFiles(selected.DataSet, batchSize * 1024L, data.Length);
+                WriteBatchFiles(selected.DataSet, MemoryDataCacheSize * 1024L, data.Length);
             }
 
             var context = new DbSyncContext { IsDataBatched = true, BatchFileName = _pendingBatchFiles.Dequeue() };
