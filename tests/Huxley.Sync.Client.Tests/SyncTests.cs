@@ -94,6 +94,17 @@ namespace Huxley.Sync.Client.Tests
         }
 
         [Fact]
+        public void PollingPastThresholdIsReportedAsFault()
+        {
+            var details = _cloud.NewProvisionedFile();
+            var impatientService = new FileSyncService(new Huxley.Cloud.Stubs.CloudSyncService(_cloud.Server) { PollingTimeoutThreshold = TimeSpan.FromTicks(1) }, _cloud.FileService);
+
+            var report = CloudFixture.Sync(impatientService, details, SyncDirection.Up).Last();
+
+            Assert.IsType<SyncClientPollingThresholdExceededFault>(Assert.IsType<FaultException<ValnevikSyncFault>>(report.Exception).Detail);
+        }
+
+        [Fact]
         public void OtherDataFileGuidFailsJob()
         {
             var details = _cloud.NewProvisionedFile();
