@@ -18,6 +18,8 @@ namespace Huxley.Sync.Provision
     {
         private const string ScopeName = "valnevik";
 
+        private const string ScopeInfoExistsQuery = "SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'scope_info'";
+
         private static readonly ILogger _log = LogManager.GetCurrentClassLogger();
 
         private readonly string _galtarexFilePath;
@@ -32,7 +34,7 @@ namespace Huxley.Sync.Provision
             using (var connection = SqlCeFileWrapper.GetSqlCeConnection(_galtarexFilePath))
             {
                 connection.Open();
-                using (var command = new SqlCeCommand("SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'scope_info'", connection))
+                using (var command = new SqlCeCommand(ScopeInfoExistsQuery, connection))
                 {
                     if ((int)command.ExecuteScalar() == 0)
                     {
@@ -58,7 +60,7 @@ namespace Huxley.Sync.Provision
                 connection.Open();
                 using (var transaction = connection.BeginTransaction())
                 {
-                    using (var command = new SqlCeCommand("SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'scope_info'", connection) { Transaction = transaction })
+                    using (var command = new SqlCeCommand(ScopeInfoExistsQuery, connection) { Transaction = transaction })
                     {
                         if ((int)command.ExecuteScalar() == 0)
                         {
