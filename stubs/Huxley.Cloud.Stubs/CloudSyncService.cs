@@ -53,27 +53,10 @@ namespace Huxley.Cloud.Stubs
         }
 
         // Gives the online file its scope (scope_info), as a client's provisioning does; the job ends Ready.
-        public Guid Provision(Guid companyFileId)
-        {
-            var job = NewJob(companyFileId, false);
-            Run(job, JobStatus.InProgress, SyncErrorCode.Unknown, () =>
-            {
-                var file = OnlineFile(job);
-                lock (file)
-                {
-                    var provisioning = new GaltarexSyncProvisionService(file.Path);
-                    if (!provisioning.IsProvisioned())
-                    {
-                        provisioning.Provision();
-                    }
-                }
+        public Guid Provision(Guid companyFileId) => Provision(companyFileId, false);
 
-                return JobStatus.Ready;
-            });
-            return job.Id;
-        }
-
-        public Guid Reprovision(Guid companyFileId) => Provision(companyFileId);
+        // Gives the online file a new scope: its scope_info row for the scope is replaced by one with a new scope id.
+        public Guid Reprovision(Guid companyFileId) => Provision(companyFileId, true);
 
         public JobMetadata BeginSync(Guid companyFileId, Guid dataFileGuid, Guid peerId)
         {
@@ -206,6 +189,36 @@ namespace Huxley.Cloud.Stubs
                 _server.DeleteContainer(job.Container);
                 Directory.Delete(job.Folder, true);
             }
+        }
+
+        private Guid Provision(Guid companyFileId, bool newScope)
+        {
+            var job = NewJob(companyFileId, false);
+            Run(job, JobStatus.InProgress, SyncErrorCode.Unknown, () =>
+            {
+                var file = OnlineFile(job);
+                lock (file)
+                {
+                    var provisioning = new GaltarexSyncProvisionService(file.Path);
+                    if (newScope && provisioning.IsProvisioned())
+                    {
+                        using (var connection = new SqlCeConnection($"Data Source={file.Path}"))
+                        using (var command = new SqlCeCommand("DELETE FROM scope_info WHERE sync_scope_name = 'valnevik'", connection))
+                        {
+                            connection.Open();
+                            command.ExecuteNonQuery();
+                        }
+                    }
+
+                    if (!provisioning.IsProvisioned())
+                    {
+                        provisioning.Provision();
+                    }
+                }
+
+                return JobStatus.Ready;
+            });
+            return job.Id;
         }
 
         private SyncJob NewJob(Guid companyFileId, bool withContainer)

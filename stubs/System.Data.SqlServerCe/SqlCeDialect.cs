@@ -5,9 +5,9 @@ namespace System.Data.SqlServerCe
 {
     internal static class SqlCeDialect
     {
-        // In each database file: identity seeds, and named foreign keys (n is kept by the triggers n and n_update on its table).
+        // In each database file: identity seeds and next values, and named foreign keys (n is kept by the triggers n and n_update on its table).
         internal const string Bookkeeping =
-            "CREATE TABLE __SqlCeIdentity (TableName TEXT PRIMARY KEY, ColumnName TEXT, Seed BIGINT);" +
+            "CREATE TABLE __SqlCeIdentity (TableName TEXT PRIMARY KEY, ColumnName TEXT, Seed BIGINT, Next BIGINT);" +
             "CREATE TABLE __SqlCeConstraints (ConstraintName TEXT PRIMARY KEY COLLATE NOCASE, TableName TEXT, ColumnName TEXT, RefTableName TEXT, RefColumnName TEXT);";
 
         private const string UserTables = "m.type = 'table' AND m.name NOT LIKE 'sqlite\\_%' ESCAPE '\\' AND m.name NOT LIKE '\\_\\_SqlCe%' ESCAPE '\\'";
@@ -56,12 +56,11 @@ namespace System.Data.SqlServerCe
             {
                 // The next row gets the seed.
                 string table = L(Name(m, 1)), seed = m.Groups[3].Value;
-                return $"DELETE FROM sqlite_sequence WHERE name = {table}; INSERT INTO sqlite_sequence (name, seq) VALUES ({table}, {seed} - 1);" +
-                    $" UPDATE __SqlCeIdentity SET Seed = {seed} WHERE TableName = {table};";
+                return $"UPDATE __SqlCeIdentity SET Seed = {seed}, Next = {seed} WHERE TableName = {table};";
             }
             if ((m = CreateTable.Match(sql)).Success)
             {
-                sql = TranslateCreateTable(sql, L(Name(m, 1)));
+                sql = TranslateCreateTable(sql, Name(m, 1));
             }
             sql = Regex.Replace(sql, @"\bINFORMATION_SCHEMA\.(\w+)", "INFORMATION_SCHEMA_$1", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\bGETDATE\s*\(\s*\)", "datetime('now', 'localtime')", RegexOptions.IgnoreCase);
@@ -72,7 +71,8 @@ namespace System.Data.SqlServerCe
             return sql;
         }
 
-        // [Id] INT IDENTITY (s, 1) [NOT NULL] PRIMARY KEY becomes INTEGER PRIMARY KEY AUTOINCREMENT (read back as int); the first row gets s.
+        // [Id] INT IDENTITY (s, 1) [NOT NULL] PRIMARY KEY becomes INT PRIMARY KEY, and a row inserted without it gets the table's next value (the first
+        // row gets s). As in SQL CE, a row inserted with its own value leaves the next value where it was.
         private static string TranslateCreateTable(string sql, string table)
         {
             Match column = IdentityColumn.Match(sql);
@@ -80,9 +80,12 @@ namespace System.Data.SqlServerCe
             {
                 return sql;
             }
-            string seed = column.Groups[2].Value;
-            sql = sql.Substring(0, column.Index) + column.Groups[1].Value + " INTEGER PRIMARY KEY AUTOINCREMENT" + sql.Substring(column.Index + column.Length);
-            return sql.TrimEnd().TrimEnd(';') + $"; INSERT OR REPLACE INTO __SqlCeIdentity VALUES ({table}, {L(Name(column, 1))}, {seed}); INSERT INTO sqlite_sequence (name, seq) VALUES ({table}, {seed} - 1);";
+            string seed = column.Groups[2].Value, id = Q(column, 1);
+            sql = sql.Substring(0, column.Index) + column.Groups[1].Value + " INT PRIMARY KEY" + sql.Substring(column.Index + column.Length);
+            return sql.TrimEnd().TrimEnd(';') + $"; INSERT OR REPLACE INTO __SqlCeIdentity VALUES ({L(table)}, {L(Name(column, 1))}, {seed}, {seed});" +
+                $" CREATE TRIGGER {Q("__SqlCeIdentity_" + table)} AFTER INSERT ON {Q(table)} FOR EACH ROW WHEN NEW.{id} IS NULL" +
+                $" BEGIN UPDATE {Q(table)} SET {id} = (SELECT Next FROM __SqlCeIdentity WHERE TableName = {L(table)}) WHERE rowid = NEW.rowid;" +
+                $" UPDATE __SqlCeIdentity SET Next = Next + 1 WHERE TableName = {L(table)}; END;";
         }
 
         private static Regex Make(string pattern) => new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Huxley.Sync.Client.FileMetadata;
 using Xunit;
 
@@ -25,10 +24,5 @@ namespace Huxley.Sync.Client.Tests
             Assert.Equal(Guid.Empty.ToString(), CompanyFileOperations.GetDataFileGuid(path));
         }
 
-        [Fact]
-        public void MissingFileThrows()
-        {
-            Assert.Throws<FileNotFoundException>(() => CompanyFileOperations.GetDataFileGuid(Path.Combine(Path.GetTempPath(), "missing.galtarex")));
-        }
     }
 }

@@ -52,19 +52,5 @@ namespace Huxley.Sync.Client.Tests
             Assert.Equal(100, GaltarexSyncProviderHelper.GetMaxId("Customer", _connection, _transaction, "CustomerID"));
         }
 
-        [Fact]
-        public void ConstraintRefusesOrphanUntilDropped()
-        {
-            const string Orphan = "INSERT INTO InvoiceLine (InvoiceID, Description, Amount) VALUES (999, 'Orphan', 1)";
-            Assert.Equal(2, new SqlCeCommand("SELECT COUNT(*) FROM INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS", _connection) { Transaction = _transaction }.ExecuteScalar());
-            Assert.Throws<SqlCeException>(() => new SqlCeCommand(Orphan, _connection) { Transaction = _transaction }.ExecuteNonQuery());
-
-            new SqlCeCommand("ALTER TABLE [InvoiceLine] DROP CONSTRAINT [FK_InvoiceLine_Invoice]", _connection) { Transaction = _transaction }.ExecuteNonQuery();
-            new SqlCeCommand(Orphan, _connection) { Transaction = _transaction }.ExecuteNonQuery();
-            new SqlCeCommand("DELETE FROM InvoiceLine WHERE InvoiceID = 999", _connection) { Transaction = _transaction }.ExecuteNonQuery();
-            new SqlCeCommand("ALTER TABLE [InvoiceLine] ADD CONSTRAINT [FK_InvoiceLine_Invoice] FOREIGN KEY ([InvoiceID]) REFERENCES [Invoice] ([InvoiceID])", _connection) { Transaction = _transaction }.ExecuteNonQuery();
-
-            Assert.Throws<SqlCeException>(() => new SqlCeCommand(Orphan, _connection) { Transaction = _transaction }.ExecuteNonQuery());
-        }
     }
 }

@@ -42,10 +42,13 @@ namespace Huxley.Sync.Client.Tests
         public void ReprovisionsOnlineFile()
         {
             var details = _cloud.NewProvisionedFile();
+            var onlineFile = _cloud.Server.GetOnlineFilePath(details.CompanyFileId);
+            var scopeId = TestFiles.Scalar(onlineFile, "SELECT scope_id FROM scope_info");
 
             _coordinator.ReprovisionFromSync(details.LocalFilePath, details.CompanyFileId);
 
             Assert.True(_cloud.SyncService.IsProvisioned(details.CompanyFileId));
+            Assert.NotEqual(scopeId, TestFiles.Scalar(onlineFile, "SELECT scope_id FROM scope_info"));
         }
 
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Huxley.Sync.Client.Tests
 {
-    public class SyncFileOperationsTests
+    public class SyncFileOperationsTests : IDisposable
     {
         private readonly SyncFileOperations _operations = new SyncFileOperations();
         private readonly string _name = Guid.NewGuid().ToString("N") + ".galtarex";
@@ -13,6 +13,18 @@ namespace Huxley.Sync.Client.Tests
         public SyncFileOperationsTests()
         {
             File.Copy(TestFiles.NewCompanyFile(out _dataFileGuid), _operations.GetSyncFilePath(_name));
+        }
+
+        // Removes what the test put in the offline sync folder and its Discarded Files folder.
+        public void Dispose()
+        {
+            foreach (var folder in new[] { _operations.SyncFolderAbsolutePath, SyncFileOperations.DiscardedFilesAbsolutePath })
+            {
+                foreach (var file in Directory.GetFiles(folder, Path.GetFileNameWithoutExtension(_name) + "*"))
+                {
+                    File.Delete(file);
+                }
+            }
         }
 
         [Fact]

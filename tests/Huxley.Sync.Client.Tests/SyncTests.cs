@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using Huxley.Sync.Client.Providers;
 using Huxley.Sync.Provision;
 using VALNEVIK.Huxley.Collaboration.Interfaces;
@@ -25,6 +27,7 @@ namespace Huxley.Sync.Client.Tests
         {
             var details = _cloud.NewProvisionedFile();
             TestFiles.Execute(details.LocalFilePath, "INSERT INTO Customer (Name) VALUES ('Up Customer')");
+            TestFiles.Execute(details.LocalFilePath, "ALTER TABLE [InvoiceLine] DROP CONSTRAINT [FK_InvoiceLine_Invoice]");
             var service = _cloud.NewFileSyncService();
             var work = 0;
             service.SyncProgress += (sender, args) => Interlocked.Increment(ref work);
@@ -36,6 +39,7 @@ namespace Huxley.Sync.Client.Tests
             Assert.Equal(SyncStatus.Finished, reports.Last());
             Assert.True(work > 0);
             Assert.False(service.InProcess);
+            Assert.Equal(1, TestFiles.Scalar(details.LocalFilePath, "SELECT COUNT(*) FROM INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS WHERE CONSTRAINT_NAME = 'FK_InvoiceLine_Invoice'"));
         }
 
         [Fact]
@@ -66,18 +70,34 @@ namespace Huxley.Sync.Client.Tests
         }
 
         [Fact]
-        public void CancelSyncReturnsWhenSyncStopped()
+        public async Task CancelSyncReturnsWhenSyncStopped()
         {
+            var details = _cloud.NewProvisionedFile();
+            AddLargeCustomers(details.LocalFilePath);
             var service = _cloud.NewFileSyncService();
-            var started = new ManualResetEventSlim();
-            service.CloudSyncProviderProgress += (sender, args) => started.Set();
-            var task = service.BeginSync(_cloud.NewProvisionedFile(), SyncDirection.Up, new System.Threading.Tasks.ConcurrentExclusiveSchedulerPair().ExclusiveScheduler);
-            Assert.True(started.Wait(TimeSpan.FromMinutes(1)));
+            var scheduler = new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler;
+            var reports = new ConcurrentQueue<SyncStatus>();
+            var firstBatchSent = new ManualResetEventSlim();
+            service.CloudSyncProviderProgress += (sender, args) => reports.Enqueue(args.JobStatus);
+            // Holds the sync after its first batch file, before the online file is changed, until it is cancelled (or a minute has passed).
+            service.SyncProgress += (sender, args) =>
+            {
+                if (!firstBatchSent.IsSet)
+                {
+                    firstBatchSent.Set();
+                    SpinWait.SpinUntil(() => !service.InProcess, TimeSpan.FromMinutes(1));
+                }
+            };
+            var task = service.BeginSync(details, SyncDirection.Up, scheduler);
+            Assert.True(firstBatchSent.Wait(TimeSpan.FromMinutes(1)));
 
             service.CancelSync();
 
             Assert.True(task.IsCompleted);
             Assert.False(service.InProcess);
+            await Task.Factory.StartNew(() => { }, CancellationToken.None, TaskCreationOptions.None, scheduler);
+            Assert.DoesNotContain(SyncStatus.Finished, reports);
+            Assert.Equal(2, TestFiles.Scalar(_cloud.Server.GetOnlineFilePath(details.CompanyFileId), "SELECT COUNT(*) FROM Customer"));
         }
 
         [Fact]
@@ -128,10 +148,7 @@ namespace Huxley.Sync.Client.Tests
             var details = _cloud.NewProvisionedFile();
             var otherCopy = new SyncDetails(details.CompanyFileId, details.DataFileGuid, details.LocalFilePath + ".other.galtarex");
             File.Copy(details.LocalFilePath, otherCopy.LocalFilePath);
-            for (var i = 0; i < 100; i++)
-            {
-                TestFiles.Execute(details.LocalFilePath, "INSERT INTO Customer (Name) VALUES ('" + new string('x', 300) + "')");
-            }
+            AddLargeCustomers(details.LocalFilePath);
             var batchDirectory = Path.Combine(Path.GetTempPath(), "sync");
             var batchFiles = Directory.Exists(batchDirectory) ? Directory.GetFiles(batchDirectory).Length : 0;
 
@@ -141,6 +158,15 @@ namespace Huxley.Sync.Client.Tests
 
             Assert.Equal(102, TestFiles.Scalar(_cloud.Server.GetOnlineFilePath(details.CompanyFileId), "SELECT COUNT(*) FROM Customer"));
             Assert.Equal(102, TestFiles.Scalar(otherCopy.LocalFilePath, "SELECT COUNT(*) FROM Customer"));
+        }
+
+        // Enough changes for several batch files.
+        private static void AddLargeCustomers(string path)
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                TestFiles.Execute(path, "INSERT INTO Customer (Name) VALUES ('" + new string('x', 300) + "')");
+            }
         }
     }
 }
