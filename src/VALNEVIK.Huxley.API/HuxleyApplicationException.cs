@@ -1,7 +1,6 @@
 namespace VALNEVIK.Huxley.API
 {
     using System;
-    using System.Runtime.Serialization;
 
     /// <summary>
     ///   An application error with its code.
@@ -17,14 +16,6 @@ namespace VALNEVIK.Huxley.API
         public HuxleyApplicationException(ExceptionCodes code, string message)
             : base(message)
         {
-            Code = code;
         }
-
-        protected HuxleyApplicationException(SerializationInfo info, StreamingContext context)
-            : base(info, context)
-        {
-        }
-
-        public ExceptionCodes Code { get; private set; }
     }
 }

@@ -1,7 +1,6 @@
 namespace VALNEVIK.Huxley.Collaboration.Interfaces
 {
     using System;
-    using System.Runtime.Serialization;
 
     /// <summary>
     ///   A sync job that the cloud sync service failed.
@@ -13,11 +12,6 @@ namespace VALNEVIK.Huxley.Collaboration.Interfaces
             : base(message)
         {
             ErrorCode = errorCode;
-        }
-
-        protected ValnevikSyncException(SerializationInfo info, StreamingContext context)
-            : base(info, context)
-        {
         }
 
         public SyncErrorCode ErrorCode { get; private set; }

@@ -32,17 +32,15 @@ namespace VALNEVIK.Huxley.Utilities.FileSystem
             File.Delete(path);
         }
 
-        public bool TryDeleteFile(string path)
+        public void TryDeleteFile(string path)
         {
             try
             {
                 File.Delete(path);
-                return true;
             }
             catch (Exception ex)
             {
                 Log.WarningException(string.Format("Failed to delete file {0}", path), ex);
-                return false;
             }
         }
 

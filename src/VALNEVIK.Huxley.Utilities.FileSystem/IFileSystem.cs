@@ -15,7 +15,7 @@ namespace VALNEVIK.Huxley.Utilities.FileSystem
 
         void DeleteFile(string path);
 
-        bool TryDeleteFile(string path);
+        void TryDeleteFile(string path);
 
         string GetFileNameWithoutExtension(string path);
 

@@ -13,9 +13,7 @@ namespace VALNEVIK.Huxley.Utilities
         /// </summary>
         private static readonly Dictionary<int, Version> ProductVersions = new Dictionary<int, Version>
         {
-            { 74, new Version(2013, 0) },
-            { 90, new Version(2015, 0) },
-            { 102, new Version(2017, 0) }
+            { 74, new Version(2013, 0) }
         };
 
         public static Version Current

@@ -59,7 +59,7 @@ namespace VALNEVIK.Huxley.VersionIndependent.Utilities.Logging
         private void Write(string level, string format, params object[] args)
         {
             var message = args == null || args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args);
-            Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0:u} {1} {2}: {3}", DateTime.Now, level, _name, message));
+            Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0:u} {1} {2}: {3}", DateTime.UtcNow, level, _name, message));
         }
     }
 }

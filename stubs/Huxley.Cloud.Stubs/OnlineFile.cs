@@ -5,14 +5,11 @@ namespace Huxley.Cloud.Stubs
 
     public class OnlineFile
     {
-        public OnlineFile(Guid id, Guid dataFileGuid, string path)
+        public OnlineFile(Guid dataFileGuid, string path)
         {
-            Id = id;
             DataFileGuid = dataFileGuid;
             Path = path;
         }
-
-        public Guid Id { get; }
 
         public Guid DataFileGuid { get; }
 

@@ -8,19 +8,19 @@ namespace System.Data.SqlServerCe
         // In each database file: identity seeds and next values, and named foreign keys (n is kept by the triggers n and n_update on its table).
         internal const string Bookkeeping =
             "CREATE TABLE __SqlCeIdentity (TableName TEXT PRIMARY KEY, ColumnName TEXT, Seed BIGINT, Next BIGINT);" +
-            "CREATE TABLE __SqlCeConstraints (ConstraintName TEXT PRIMARY KEY COLLATE NOCASE, TableName TEXT, ColumnName TEXT, RefTableName TEXT, RefColumnName TEXT);";
+            "CREATE TABLE __SqlCeConstraints (ConstraintName TEXT PRIMARY KEY COLLATE NOCASE);";
 
         private const string UserTables = "m.type = 'table' AND m.name NOT LIKE 'sqlite\\_%' ESCAPE '\\' AND m.name NOT LIKE '\\_\\_SqlCe%' ESCAPE '\\'";
 
         // Per connection: INFORMATION_SCHEMA.X is read from INFORMATION_SCHEMA_X.
         internal const string Views =
-            "CREATE TEMP VIEW IF NOT EXISTS INFORMATION_SCHEMA_COLUMNS AS SELECT m.name AS TABLE_NAME, c.name AS COLUMN_NAME, c.cid + 1 AS ORDINAL_POSITION," +
-            " c.type AS DATA_TYPE, i.Seed AS AUTOINC_SEED FROM main.sqlite_master m JOIN pragma_table_info(m.name) c" +
+            "CREATE TEMP VIEW IF NOT EXISTS INFORMATION_SCHEMA_COLUMNS AS SELECT m.name AS TABLE_NAME, c.name AS COLUMN_NAME," +
+            " i.Seed AS AUTOINC_SEED FROM main.sqlite_master m JOIN pragma_table_info(m.name) c" +
             " LEFT JOIN main.__SqlCeIdentity i ON i.TableName = m.name AND i.ColumnName = c.name WHERE " + UserTables + " ORDER BY m.rowid, c.cid;" +
             "CREATE TEMP VIEW IF NOT EXISTS INFORMATION_SCHEMA_INDEXES AS SELECT m.name AS TABLE_NAME, c.name AS COLUMN_NAME, 1 AS PRIMARY_KEY" +
             " FROM main.sqlite_master m JOIN pragma_table_info(m.name) c WHERE c.pk > 0 AND " + UserTables + " ORDER BY m.rowid, c.pk;" +
-            "CREATE TEMP VIEW IF NOT EXISTS INFORMATION_SCHEMA_REFERENTIAL_CONSTRAINTS AS SELECT ConstraintName AS CONSTRAINT_NAME," +
-            " TableName AS CONSTRAINT_TABLE_NAME, RefTableName AS UNIQUE_CONSTRAINT_TABLE_NAME FROM main.__SqlCeConstraints ORDER BY rowid;";
+            "CREATE TEMP VIEW IF NOT EXISTS INFORMATION_SCHEMA_REFERENTIAL_CONSTRAINTS AS SELECT ConstraintName AS CONSTRAINT_NAME" +
+            " FROM main.__SqlCeConstraints ORDER BY rowid;";
 
         private const string Id = @"(\[[^\]]+\]|\w+)";
         private const string Seed = @"\s*\(\s*(-?\d+)\s*,\s*-?\d+\s*\)";
@@ -45,7 +45,7 @@ namespace System.Data.SqlServerCe
                 string check = $" ON {table} FOR EACH ROW WHEN NEW.{column} IS NOT NULL AND NOT EXISTS (SELECT 1 FROM {Q(m, 4)} WHERE {Q(m, 5)} = NEW.{column})" +
                     $" BEGIN SELECT RAISE(ABORT, {L("FOREIGN KEY constraint " + name)}); END;";
                 return $"CREATE TRIGGER {Q(name)} BEFORE INSERT{check} CREATE TRIGGER {Q(name + "_update")} BEFORE UPDATE OF {column}{check}" +
-                    $" INSERT INTO __SqlCeConstraints VALUES ({L(name)}, {L(Name(m, 1))}, {L(Name(m, 3))}, {L(Name(m, 4))}, {L(Name(m, 5))});";
+                    $" INSERT INTO __SqlCeConstraints VALUES ({L(name)});";
             }
             if ((m = DropConstraint.Match(sql)).Success)
             {
@@ -63,7 +63,6 @@ namespace System.Data.SqlServerCe
                 sql = TranslateCreateTable(sql, Name(m, 1));
             }
             sql = Regex.Replace(sql, @"\bINFORMATION_SCHEMA\.(\w+)", "INFORMATION_SCHEMA_$1", RegexOptions.IgnoreCase);
-            sql = Regex.Replace(sql, @"\bGETDATE\s*\(\s*\)", "datetime('now', 'localtime')", RegexOptions.IgnoreCase);
             if ((m = Top.Match(sql)).Success)
             {
                 sql = m.Groups[1].Value + sql.Substring(m.Length).TrimEnd().TrimEnd(';') + " LIMIT " + m.Groups[2].Value;

@@ -4,7 +4,7 @@ using Microsoft.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
 {
-    public sealed class SqlCeEngine : IDisposable
+    public sealed class SqlCeEngine
     {
         private readonly string _path;
 
@@ -17,10 +17,6 @@ namespace System.Data.SqlServerCe
                 throw new SqlCeException("File already exists. Try using a different database name. [ File name = " + _path + " ]");
             }
             SqlCeConnection.OpenSqlite(_path, SqliteOpenMode.ReadWriteCreate, SqlCeDialect.Bookkeeping).Dispose();
-        }
-
-        public void Dispose()
-        {
         }
     }
 }

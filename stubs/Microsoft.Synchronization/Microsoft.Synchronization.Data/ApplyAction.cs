@@ -4,8 +4,6 @@ namespace Microsoft.Synchronization.Data
     public enum ApplyAction
     {
         Continue,
-        RetryApplyingRow,
-        RetryWithForceWrite,
         RetryNextSync
     }
 }

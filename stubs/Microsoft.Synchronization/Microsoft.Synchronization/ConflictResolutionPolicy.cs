@@ -3,8 +3,6 @@ namespace Microsoft.Synchronization
 {
     public enum ConflictResolutionPolicy
     {
-        ApplicationDefined,
-        DestinationWins,
-        SourceWins
+        ApplicationDefined
     }
 }

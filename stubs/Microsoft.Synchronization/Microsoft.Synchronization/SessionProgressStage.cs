@@ -3,8 +3,6 @@ namespace Microsoft.Synchronization
 {
     public enum SessionProgressStage
     {
-        ChangeDetection,
-        ChangeEnumeration,
         ChangeApplication
     }
 }

@@ -3,8 +3,6 @@ namespace Microsoft.Synchronization
 {
     public enum SyncDirectionOrder
     {
-        Upload,
-        Download,
         UploadAndDownload,
         DownloadAndUpload
     }

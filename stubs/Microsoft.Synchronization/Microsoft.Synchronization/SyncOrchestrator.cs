@@ -1,4 +1,4 @@
-// Stand-in for Microsoft Sync Framework 2.1: runs upload/download passes between two providers.
+// Stand-in for Microsoft Sync Framework 2.1: runs upload and download passes between two providers.
 using System;
 
 namespace Microsoft.Synchronization
@@ -21,7 +21,7 @@ namespace Microsoft.Synchronization
 
         public event EventHandler<SyncStagedProgressEventArgs> SessionProgress;
 
-        public SyncOperationStatistics Synchronize()
+        public void Synchronize()
         {
             var local = LocalProvider as KnowledgeSyncProvider;
             var remote = RemoteProvider as KnowledgeSyncProvider;
@@ -31,10 +31,7 @@ namespace Microsoft.Synchronization
             }
 
             // true = upload (local to remote), false = download.
-            bool[] passes = Direction == SyncDirectionOrder.Upload ? new[] { true }
-                : Direction == SyncDirectionOrder.Download ? new[] { false }
-                : Direction == SyncDirectionOrder.UploadAndDownload ? new[] { true, false }
-                : new[] { false, true };
+            bool[] passes = Direction == SyncDirectionOrder.UploadAndDownload ? new[] { true, false } : new[] { false, true };
             lock (_lock)
             {
                 if (_state != SyncOrchestratorState.Ready)
@@ -42,33 +39,22 @@ namespace Microsoft.Synchronization
                     throw new InvalidOperationException("A synchronization is already running.");
                 }
 
-                _state = passes.Length == 2
-                    ? (passes[0] ? SyncOrchestratorState.UploadingAndDownloading : SyncOrchestratorState.DownloadingAndUploading)
-                    : (passes[0] ? SyncOrchestratorState.Uploading : SyncOrchestratorState.Downloading);
+                _state = passes[0] ? SyncOrchestratorState.UploadingAndDownloading : SyncOrchestratorState.DownloadingAndUploading;
             }
 
-            var stats = new SyncOperationStatistics { SyncStartTime = DateTime.Now };
             try
             {
                 foreach (bool upload in passes)
                 {
-                    var session = upload
-                        ? RunPass(local, SyncProviderPosition.Local, remote, SyncProviderPosition.Remote)
-                        : RunPass(remote, SyncProviderPosition.Remote, local, SyncProviderPosition.Local);
                     if (upload)
                     {
-                        stats.UploadChangesApplied += (int)session.ChangesApplied;
-                        stats.UploadChangesFailed += (int)session.ChangesFailed;
+                        RunPass(local, SyncProviderPosition.Local, remote, SyncProviderPosition.Remote);
                     }
                     else
                     {
-                        stats.DownloadChangesApplied += (int)session.ChangesApplied;
-                        stats.DownloadChangesFailed += (int)session.ChangesFailed;
+                        RunPass(remote, SyncProviderPosition.Remote, local, SyncProviderPosition.Local);
                     }
                 }
-
-                stats.SyncEndTime = DateTime.Now;
-                return stats;
             }
             finally
             {
@@ -92,7 +78,7 @@ namespace Microsoft.Synchronization
             }
         }
 
-        private SyncSessionStatistics RunPass(KnowledgeSyncProvider source, SyncProviderPosition sourcePosition, KnowledgeSyncProvider destination, SyncProviderPosition destinationPosition)
+        private void RunPass(KnowledgeSyncProvider source, SyncProviderPosition sourcePosition, KnowledgeSyncProvider destination, SyncProviderPosition destinationPosition)
         {
             var context = new SyncSessionContext();
             var stats = new SyncSessionStatistics();
@@ -119,7 +105,6 @@ namespace Microsoft.Synchronization
             source.EndSession(context);
             CheckCanceled();
             destination.EndSession(context);
-            return stats;
         }
 
         private void CheckCanceled()

@@ -4,8 +4,6 @@ namespace Microsoft.Synchronization
     public enum SyncOrchestratorState
     {
         Ready,
-        Uploading,
-        Downloading,
         UploadingAndDownloading,
         DownloadingAndUploading,
         Canceling,

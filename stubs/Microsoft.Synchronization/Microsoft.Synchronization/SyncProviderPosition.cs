@@ -3,7 +3,6 @@ namespace Microsoft.Synchronization
 {
     public enum SyncProviderPosition
     {
-        Unknown,
         Local,
         Remote
     }

@@ -7,12 +7,9 @@ namespace Microsoft.Synchronization
     {
         public SyncStagedProgressEventArgs(SessionProgressStage stage, uint completedWork, uint totalWork)
         {
-            Stage = stage;
             CompletedWork = completedWork;
             TotalWork = totalWork;
         }
-
-        public SessionProgressStage Stage { get; }
 
         public uint CompletedWork { get; }
 
