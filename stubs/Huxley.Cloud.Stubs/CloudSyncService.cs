@@ -200,7 +200,8 @@ namespace Huxley.Cloud.Stubs
                 lock (file)
                 {
                     var provisioning = new GaltarexSyncProvisionService(file.Path);
-                    if (newScope && provisioning.IsProvisioned())
+                    var provisioned = provisioning.IsProvisioned();
+                    if (provisioned && newScope)
                     {
                         using (var connection = new SqlCeConnection($"Data Source={file.Path}"))
                         using (var command = new SqlCeCommand("DELETE FROM scope_info WHERE sync_scope_name = 'valnevik'", connection))
@@ -210,7 +211,7 @@ namespace Huxley.Cloud.Stubs
                         }
                     }
 
-                    if (!provisioning.IsProvisioned())
+                    if (!provisioned || newScope)
                     {
                         provisioning.Provision();
                     }
