@@ -32,7 +32,7 @@ namespace Huxley.Sync.Client
         private readonly ICloudSyncService _cloudSyncService;
         private TaskScheduler _uiContext;
         private Task _syncTask;
-        private readonly CancellationTokenSource _cancellationTokenSource;
+        private CancellationTokenSource _cancellationTokenSource;
 
         public FileSyncService(ICloudSyncService cloudSyncService, ICloudFileClientService cloudFileClientService)
             : this(cloudSyncService, cloudFileClientService, new FileUploadManager(cloudFileClientService), new SyncFileOperations())
@@ -171,6 +171,10 @@ namespace Huxley.Sync.Client
         public Task BeginSync(SyncDetails syncDetails, SyncDirection syncDirection, TaskScheduler responseTaskScheduler)
         {
             _uiContext = responseTaskScheduler;
+            if (_cancellationTokenSource.IsCancellationRequested)
+            {
+                _cancellationTokenSource = new CancellationTokenSource();
+            }
 
             Action syncAction = () =>
             {

@@ -34,12 +34,16 @@ namespace System.Data.SqlServerCe
         public override string ServerVersion => "4.0.8876.1";
         public override ConnectionState State => Inner?.State ?? ConnectionState.Closed;
 
-        // Unlike SQLite, SQL CE creates no file on open.
+        // Unlike SQLite, SQL CE creates no file on open, and opens a read-only file only in Read Only mode.
         public override void Open()
         {
             if (!File.Exists(_path))
             {
                 throw new SqlCeException("The database file cannot be found. Check the path to the database. [ Data Source = " + _path + " ]");
+            }
+            if (!_readOnly && File.GetAttributes(_path).HasFlag(FileAttributes.ReadOnly))
+            {
+                throw new SqlCeException("Access to the database file is not allowed. [ File name = " + _path + " ]");
             }
             Inner = OpenSqlite(_path, _readOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWrite, SqlCeDialect.Views);
         }

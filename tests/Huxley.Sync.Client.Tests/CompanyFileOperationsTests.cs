@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Huxley.Sync.Client.FileMetadata;
 using Xunit;
 
@@ -12,6 +13,8 @@ namespace Huxley.Sync.Client.Tests
             Guid dataFileGuid;
             var path = TestFiles.NewCompanyFile(out dataFileGuid);
 
+            Assert.Equal(dataFileGuid, Guid.Parse(CompanyFileOperations.GetDataFileGuid(path)));
+            File.SetAttributes(path, FileAttributes.ReadOnly);
             Assert.Equal(dataFileGuid, Guid.Parse(CompanyFileOperations.GetDataFileGuid(path)));
         }
 

@@ -33,6 +33,7 @@ namespace Huxley.Sync.Client.Tests
             File.SetAttributes(path, FileAttributes.ReadOnly);
 
             Assert.Equal("Sample Company Pty Ltd", _service.GetFileMetaData(path)["CompanyName"]);
+            Assert.Equal(110, _service.GetFileDbSchemaVersion(path));
         }
 
         [Fact]

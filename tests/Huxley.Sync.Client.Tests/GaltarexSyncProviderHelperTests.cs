@@ -31,6 +31,7 @@ namespace Huxley.Sync.Client.Tests
             Assert.True(GaltarexSyncProviderHelper.NeedReseed("Invoice", _connection, _transaction));
             Assert.Equal(3, GaltarexSyncProviderHelper.GetMaxId("InvoiceLine", _connection, _transaction, "InvoiceLineID"));
             Assert.Equal("CustomerID", GaltarexSyncProviderHelper.GetPrimaryKeysForTables(_connection, _transaction).GetPrimaryKeyName("Customer"));
+            Assert.Null(GaltarexSyncProviderHelper.GetPrimaryKeysForTables(_connection, _transaction).GetPrimaryKeyName("Unknown"));
             Assert.True(GaltarexSyncProviderHelper.GetTablesWithSeed(_connection, _transaction).ContainsTable("CompanyInfo"));
             Assert.False(GaltarexSyncProviderHelper.GetTablesWithSeed(_connection, _transaction).ContainsTable("Unknown"));
         }

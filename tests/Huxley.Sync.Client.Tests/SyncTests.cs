@@ -64,9 +64,12 @@ namespace Huxley.Sync.Client.Tests
         [Fact]
         public void TryCancelEndsSyncAsCancelled()
         {
-            var reports = CloudFixture.Sync(_cloud.NewFileSyncService(), _cloud.NewProvisionedFile(), SyncDirection.Up, service => service.TryCancel());
+            var details = _cloud.NewProvisionedFile();
+            var service = _cloud.NewFileSyncService();
+            var reports = CloudFixture.Sync(service, details, SyncDirection.Up, cancelled => cancelled.TryCancel());
 
             Assert.Equal(SyncStatus.Cancelled, reports.Last().JobStatus);
+            Assert.Equal(SyncStatus.Finished, CloudFixture.Sync(service, details, SyncDirection.Up).Last().JobStatus);
         }
 
         [Fact]

@@ -64,11 +64,59 @@ namespace Huxley.Sync.Client.Tests
             Assert.Throws<ArgumentNullException>(() => client.UploadFileToBlob(filed.ContainerUri, " ", file));
         }
 
+        [Fact]
+        public void InterruptedBlobTransfersAreRetriedFromTheStart()
+        {
+            var client = new BlobClient();
+            var upload = _cloud.FileService.BeginUploadCompanyFile(CloudFixture.Settings(Guid.NewGuid()), new Version(110, 2));
+            var downloaded = new InterruptedOnceStream();
+
+            client.UploadBlobStream(upload.ContainerUri, upload.SharedAccessKey, new InterruptedOnceStream(Encoding.UTF8.GetBytes("stream")));
+            client.DownloadBlobToStream(upload.ContainerUri, upload.SharedAccessKey, downloaded);
+
+            Assert.Equal("stream", Encoding.UTF8.GetString(downloaded.ToArray()));
+        }
+
         private static string Download(BlobClient client, string containerUri, string sharedAccessKey)
         {
             var stream = new MemoryStream();
             client.DownloadBlobToStream(containerUri, sharedAccessKey, stream);
             return Encoding.UTF8.GetString(stream.ToArray());
+        }
+
+        // Fails once, after reading or writing its first byte. A failed write throws what the storage library
+        // does not retry itself, so that BlobClient's own retry runs.
+        private sealed class InterruptedOnceStream : MemoryStream
+        {
+            private bool _interrupted;
+
+            public InterruptedOnceStream(params byte[] content)
+            {
+                base.Write(content, 0, content.Length);
+                Position = 0;
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (!_interrupted && count > 0)
+                {
+                    _interrupted = true;
+                    base.Read(buffer, offset, 1);
+                    throw new IOException("Connection dropped");
+                }
+                return base.Read(buffer, offset, count);
+            }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                if (!_interrupted && count > 0)
+                {
+                    _interrupted = true;
+                    base.Write(buffer, offset, 1);
+                    throw new ArgumentException("Destination refused the rest");
+                }
+                base.Write(buffer, offset, count);
+            }
         }
     }
 }

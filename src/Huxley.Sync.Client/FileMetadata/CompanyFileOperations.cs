@@ -23,7 +23,8 @@ namespace Huxley.Sync.Client.FileMetadata
                 throw new FileNotFoundException("Specified file not found", filePath);
             }
 
-            using (var connection = SqlCeFileWrapper.GetSqlCeConnection(filePath))
+            bool readonlyFile = File.GetAttributes(filePath).HasFlag(FileAttributes.ReadOnly);
+            using (var connection = readonlyFile ? SqlCeFileWrapper.GetSqlCeReadOnlyConnection(filePath) : SqlCeFileWrapper.GetSqlCeConnection(filePath))
             {
                 connection.Open();
                 using (var command = new SqlCeCommand(GetDataFileIdSql, connection))

@@ -18,9 +18,8 @@ namespace Huxley.Sync.Client.FileMetadata
                 throw new FileNotFoundException();
             }
 
-            using (var connection = SqlCeFileWrapper.GetSqlCeConnection(companyFilePath))
+            using (var connection = OpenSqlCeConnection(companyFilePath))
             {
-                connection.Open();
                 return GetCompanyFileDbSchemaVersion(connection);
             }
         }

@@ -26,7 +26,7 @@ namespace Huxley.Sync.Client
             var blobContainer = GetBlobContainer(containerUri, sharedAccessSignature);
             var blob = blobContainer.GetBlockBlobReference(Path.GetFileName(filePath));
 
-            using (var fileStream = new FileStream(filePath, FileMode.Open))
+            using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 blob.UploadFromStream(fileStream);
                 fileStream.Close();
@@ -38,7 +38,13 @@ namespace Huxley.Sync.Client
         public void DownloadBlobToStream(string containerUri, string sharedAccessSignature, Stream destinationStream)
         {
             var retryAction = new RetryAction(3, 2000);
-            retryAction.Execute(() => DownloadBlobToStreamInternal(containerUri, sharedAccessSignature, destinationStream));
+            var startPosition = destinationStream.Position;
+            retryAction.Execute(() =>
+            {
+                destinationStream.SetLength(startPosition);
+                destinationStream.Position = startPosition;
+                DownloadBlobToStreamInternal(containerUri, sharedAccessSignature, destinationStream);
+            });
         }
 
         private static void DownloadBlobToStreamInternal(string containerUri, string sharedAccessSignature, Stream destinationStream)
@@ -57,8 +63,10 @@ namespace Huxley.Sync.Client
         public void UploadBlobStream(string containerUri, string sharedAccessSignature, Stream stream)
         {
             var retryAction = new RetryAction(3, 2000);
+            var startPosition = stream.Position;
             retryAction.Execute(() =>
             {
+                stream.Position = startPosition;
                 var cloudBlockBlob = GetCloudBlockBlob(containerUri, sharedAccessSignature);
                 ValidateContainerReference(containerUri);
 

@@ -94,7 +94,7 @@ namespace Huxley.Sync.Client.Providers
 
 		public string GetPrimaryKeyName(string tableName)
 		{
-			return _innerList.FirstOrDefault(s => s.TableName == tableName).PrimaryKeyName;
+			return _innerList.FirstOrDefault(s => s.TableName == tableName)?.PrimaryKeyName;
 		}
 	}
 
