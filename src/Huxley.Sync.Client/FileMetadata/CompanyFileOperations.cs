@@ -23,10 +23,8 @@ namespace Huxley.Sync.Client.FileMetadata
                 throw new FileNotFoundException("Specified file not found", filePath);
             }
 
-            bool readonlyFile = File.GetAttributes(filePath).HasFlag(FileAttributes.ReadOnly);
-            using (var connection = readonlyFile ? SqlCeFileWrapper.GetSqlCeReadOnlyConnection(filePath) : SqlCeFileWrapper.GetSqlCeConnection(filePath))
+            using (var connection = FileMetadataService.OpenSqlCeConnection(filePath))
             {
-                connection.Open();
                 using (var command = new SqlCeCommand(GetDataFileIdSql, connection))
                 {
                     var reader = command.ExecuteScalar();

@@ -53,7 +53,7 @@ namespace Huxley.Sync.Client.FileMetadata
             }
         }
 
-        private static SqlCeConnection OpenSqlCeConnection(string companyFilePath)
+        internal static SqlCeConnection OpenSqlCeConnection(string companyFilePath)
         {
             bool readonlyFile = File.GetAttributes(companyFilePath).HasFlag(FileAttributes.ReadOnly);
             SqlCeConnection connection = readonlyFile
