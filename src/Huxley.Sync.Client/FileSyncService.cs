@@ -335,7 +335,7 @@ namespace Huxley.Sync.Client
                 return null;
             }
 
-            Guid dataFilieGuid;
+            Guid dataFileGuid;
             try
             {
                 if (!_syncFileOperations.SyncFileExists(libraryPath))
@@ -343,7 +343,7 @@ namespace Huxley.Sync.Client
                     return null;
                 }
                 var sDataFileGuid = _syncFileOperations.GetSyncFileDataFileGuid(libraryPath);
-                dataFilieGuid = Guid.Parse(sDataFileGuid);
+                dataFileGuid = Guid.Parse(sDataFileGuid);
             }
             catch (FaultException ex)
             {
@@ -356,7 +356,7 @@ namespace Huxley.Sync.Client
                 return null;
             }
 
-            return new SyncDetails(onlineCompanyFileId, dataFilieGuid, libraryPath);
+            return new SyncDetails(onlineCompanyFileId, dataFileGuid, libraryPath);
         }
 
         private static Guid GetDataFileGuid(ICompanyFile companyFile)

@@ -27,13 +27,13 @@ namespace Huxley.Sync.Client.FileMetadata
             {
                 using (var command = new SqlCeCommand(GetDataFileIdSql, connection))
                 {
-                    var reader = command.ExecuteScalar();
-                    if (reader == null)
+                    var dataFileGuid = command.ExecuteScalar();
+                    if (dataFileGuid == null)
                     {
                         _log.Error("Failed to retrieve Licence from companyFile: {0}", filePath);
                         return Guid.Empty.ToString();
                     }
-                    return reader.ToString();
+                    return dataFileGuid.ToString();
                 }
             }
         }

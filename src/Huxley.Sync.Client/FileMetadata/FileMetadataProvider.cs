@@ -9,7 +9,7 @@ namespace Huxley.Sync.Client.FileMetadata
 {
     public class FileMetadataProvider :IFileMetadataProvider
     {
-        private const string QuerySeed = "SELECT TOP (1) {0} FROM DbVersionInfo ORDER BY SchemaMajorVersion DESC,SchemaMinorVersion DESC";
+        private const string QueryTemplate = "SELECT TOP (1) {0} FROM DbVersionInfo ORDER BY SchemaMajorVersion DESC,SchemaMinorVersion DESC";
         
         public IDictionary<string, string> GetFileMetaData(SqlCeConnection connection)
         {
@@ -23,7 +23,7 @@ namespace Huxley.Sync.Client.FileMetadata
             int schemaMinorVersion;
             using (var dbVersionCommand = connection.CreateCommand())
             {
-                dbVersionCommand.CommandText = string.Format(QuerySeed, "SchemaMajorVersion, SchemaMinorVersion");
+                dbVersionCommand.CommandText = string.Format(QueryTemplate, "SchemaMajorVersion, SchemaMinorVersion");
                 using (var reader = dbVersionCommand.ExecuteReader())
                 {
                     reader.Read();
@@ -80,7 +80,7 @@ namespace Huxley.Sync.Client.FileMetadata
         {
             using (var dbProductVersionCommand = connection.CreateCommand())
             {
-                dbProductVersionCommand.CommandText = string.Format(QuerySeed, "ProductVersion");
+                dbProductVersionCommand.CommandText = string.Format(QueryTemplate, "ProductVersion");
                 using (var reader = dbProductVersionCommand.ExecuteReader())
                 {
                     reader.Read();

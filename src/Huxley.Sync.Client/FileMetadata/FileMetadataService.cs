@@ -66,19 +66,19 @@ namespace Huxley.Sync.Client.FileMetadata
 
         private static int GetCompanyFileDbSchemaVersion(SqlCeConnection connection)
         {
-            using (var getProductVersionInfo = connection.CreateCommand())
+            using (var getSchemaVersionInfo = connection.CreateCommand())
             {
-                getProductVersionInfo.CommandText =
+                getSchemaVersionInfo.CommandText =
                     "Select SchemaMajorVersion from DbVersionInfo order by RecordID desc";
-                object executeScalar = getProductVersionInfo.ExecuteScalar();
+                object schemaVersion = getSchemaVersionInfo.ExecuteScalar();
 
-                if (null == executeScalar)
+                if (null == schemaVersion)
                 {
                     _log.Error("Failed to get db schema version from company file.");
                     return 0;
                 }
 
-                return (int) executeScalar;
+                return (int) schemaVersion;
             }
         }
      }

@@ -114,7 +114,7 @@ namespace Huxley.Sync.Client.Providers
 
         #endregion
 
-        #region Sync Closing
+        #region Sync Session
 
         public override void BeginSession(SyncProviderPosition position, SyncSessionContext syncSessionContext)
         {
@@ -385,11 +385,11 @@ namespace Huxley.Sync.Client.Providers
             Log.Debug("Enabling constraints");
         }
 
-        private void RunResourceScript(string str, IDbTransaction transaction)
+        private void RunResourceScript(string resourceName, IDbTransaction transaction)
         {
-            string deleteFKConstraintScript = GetManifestResourceAsString(str);
+            string script = GetManifestResourceAsString(resourceName);
 
-            ExecuteQuery(deleteFKConstraintScript, transaction);
+            ExecuteQuery(script, transaction);
         }
 
         private void ExecuteQuery(string sqlStmt, IDbTransaction transaction)
@@ -479,16 +479,16 @@ namespace Huxley.Sync.Client.Providers
             return result;
         }
 
-        private static void DebugOutputDetails(string result)
+        private static void DebugOutputDetails(string message)
         {
             var threadId = Thread.CurrentThread.ManagedThreadId;
-            Debug.WriteLine(result + "   -   On Thread: " + threadId +
+            Debug.WriteLine(message + "   -   On Thread: " + threadId +
                              "  :  Opens: " + _countOfBatches + "  :  ");
         }
 
-        private static void DebugOutputDetails(string result, params object[] par)
+        private static void DebugOutputDetails(string format, params object[] args)
         {
-            DebugOutputDetails(string.Format(result, par));
+            DebugOutputDetails(string.Format(format, args));
         }
 
         internal static string GetCreateFKResourceAsString(int schemaVersion)

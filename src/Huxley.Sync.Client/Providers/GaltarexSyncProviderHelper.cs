@@ -101,9 +101,9 @@ namespace Huxley.Sync.Client.Providers
 	public class SeededTableList
 	{
 		private readonly List<SeededTable> _innerList = new List<SeededTable>();
-		public SeededTableList(IEnumerable<object[]> keys)
+		public SeededTableList(IEnumerable<object[]> seeds)
 		{
-			foreach (var obj in keys)
+			foreach (var obj in seeds)
 			{
 				int seedNumber;
 				int.TryParse(obj[1].ToString(), out seedNumber);
