@@ -63,7 +63,7 @@ namespace Huxley.Sync.Client
                 switch (previousJobStatus)
                 {
                     case JobStatus.DataFileMissing:
-                        errorMessage = string.Format("This read-only file can't be synchronised because the online company file can't be found.");
+                        errorMessage = "This read-only file can't be synchronised because the online company file can't be found.";
                         break;
                     case JobStatus.Failed:
                         errorMessage = string.Format("Error encountered on server during sync (Job ID: {0})", jobId);

@@ -85,7 +85,6 @@ namespace Huxley.Sync.Client.Providers
 
         public Guid GetPeerId()
         {
-            Guid result;
             using (var cmd = Connection.CreateCommand())
             {
                 if (Connection.State != ConnectionState.Open)
@@ -96,10 +95,8 @@ namespace Huxley.Sync.Client.Providers
                 cmd.CommandText = "SELECT scope_id FROM scope_info";
                 var guid = (Guid)cmd.ExecuteScalar();
                 Log.Debug("Peer id is {0}", guid);
-                result = guid;
+                return guid;
             }
-
-            return result;
         }
 
         private static uint GetBatchSize()
@@ -401,21 +398,13 @@ namespace Huxley.Sync.Client.Providers
 
             foreach (var statement in SanitizeScript(sqlStmt).Where(statement => !string.IsNullOrWhiteSpace(statement.Replace("GO\r\n", string.Empty))))
             {
-                var cmd = Connection.CreateCommand();
-                try
+                using (var cmd = Connection.CreateCommand())
                 {
                     cmd.CommandType = CommandType.Text;
                     // replace GO placed by RedGate (not completely necessary but kept to ensure we get the same script as that created by redgate
                     cmd.CommandText = statement.Replace("GO\r\n", string.Empty);
                     cmd.Transaction = transaction;
                     cmd.ExecuteNonQuery();
-                }
-                finally
-                {
-                    if (cmd != null)
-                    {
-                        cmd.Dispose();
-                    }
                 }
             }
         }

@@ -32,13 +32,11 @@ namespace Huxley.Sync.Client.Providers
         public static int GetMaxId(string tableName, SqlCeConnection connection, SqlCeTransaction transaction, string columnName)
 		{
             var query = string.Format("SELECT MAX([{1}]) FROM [{0}]", EscapeIdentifier(tableName), EscapeIdentifier(columnName));
-		    int ret;
 			using (var command = new SqlCeCommand(query, connection) { Transaction = transaction })
 			{
                 var result = command.ExecuteScalar();
-                ret = DBNull.Value.Equals(result) ? 0 : (int)result;
+                return DBNull.Value.Equals(result) ? 0 : (int)result;
             }
-		    return ret;
 		}
 
 		public static void ReseedIdentityForTable(string tableName, SqlCeConnection connection, SqlCeTransaction transaction, string columnName, int nextId)

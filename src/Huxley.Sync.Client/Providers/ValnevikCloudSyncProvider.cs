@@ -263,14 +263,12 @@ namespace Huxley.Sync.Client.Providers
 
 		private byte[] GetSerializedContext(DbSyncContext context)
 		{
-			byte[] contextBuffer;
 			using (var memoryStream = new MemoryStream())
 			{
 				_serializer.Serialize(memoryStream, context);
 				memoryStream.Seek(0, SeekOrigin.Begin);
-				contextBuffer = memoryStream.ToArray();
+				return memoryStream.ToArray();
 			}
-			return contextBuffer;
 		}
 
 		private void MonitorProgressChanges(object sender, CloudSyncProviderProgressArgs e)
